@@ -1,0 +1,19 @@
+using UnityEngine;
+
+public class EnergyPickup : MonoBehaviour
+{
+    [SerializeField] private float energyAmount = 25f;
+
+    private void OnTriggerEnter2D(Collider2D other)
+    {
+        // The pickup's collider may sit on a child of the player, so the lookup walks up the
+        // parents; anything without PlayerEnergy is ignored.
+        PlayerEnergy pe = other.GetComponentInParent<PlayerEnergy>();
+        if (pe == null) return;
+
+        pe.AddEnergy(energyAmount);
+
+        // Removed after one successful grant, so a pickup pays out at most once.
+        Destroy(gameObject);
+    }
+}

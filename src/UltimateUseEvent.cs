@@ -1,0 +1,7 @@
+/// <summary>
+/// Raised when the ultimate ability is used.
+/// </summary>
+public struct UltimateUseEvent
+{
+    public UnityEngine.GameObject playerObject;
+}
