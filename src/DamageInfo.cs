@@ -18,7 +18,7 @@ public struct DamageInfo
     /// <summary>
     /// For damage with no known source or instigator.
     /// </summary>
-    public static DamageInfo Unknown(int amount)
+    public static DamageInfo Unknown(int amount = 0)
     {
         return new DamageInfo(amount, KillSource.Unknown, null);
     }

@@ -233,10 +233,10 @@ public class GameFlowManager : MonoBehaviour
     public void AddScrap(int amount, string reason)
     {
         // The reason string is compared case-insensitively; only "death" is tagged as DeathReward,
-        // and all other reasons are tagged Auto.
+        // and all other reasons are tagged Unknown.
         ScrapEarnSource source = string.Equals(reason, "death", System.StringComparison.OrdinalIgnoreCase)
             ? ScrapEarnSource.DeathReward
-            : ScrapEarnSource.Auto;
+            : ScrapEarnSource.Unknown;
 
         AddScrap(amount, reason, source, true);
     }

@@ -660,10 +660,10 @@ public class LevelDirector : MonoBehaviour
         }
 
         // Only the exact reason "sector_clear", in any letter case, is counted as a sector clear;
-        // every other reason is a loose pickup.
+        // every other reason is an enemy or wave pickup.
         ScrapEarnSource source = string.Equals(reason, "sector_clear", StringComparison.OrdinalIgnoreCase)
             ? ScrapEarnSource.SectorClear
-            : ScrapEarnSource.LoosePickup;
+            : ScrapEarnSource.EnemyOrWavePickup;
 
         wallet.AddEarned(amount, source, reason, true);
 

@@ -1,0 +1,9 @@
+// Stand-in for the Unity engine API, written for this project (not Unity's code).
+namespace UnityEngine
+{
+    public enum AudioRolloffMode
+    {
+        Logarithmic = 0,
+        Linear = 1
+    }
+}

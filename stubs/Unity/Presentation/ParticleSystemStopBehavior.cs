@@ -1,0 +1,8 @@
+// Stand-in for the Unity engine API, written for this project (not Unity's code).
+namespace UnityEngine
+{
+    public enum ParticleSystemStopBehavior
+    {
+        StopEmitting = 1
+    }
+}
