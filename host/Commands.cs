@@ -323,6 +323,8 @@ public static class Commands
                 return f.ToString("0.####", Invariant);
             case double d:
                 return d.ToString("0.####", Invariant);
+            case Transform t when t != null:
+                return t.name + " (" + t.GetType().Name + ") at " + t.position.ToString();
             case UnityEngine.Object o:
                 return o == null ? "null" : o.name + " (" + o.GetType().Name + ")";
             case IEnumerable list:

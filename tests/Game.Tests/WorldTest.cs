@@ -1,8 +1,8 @@
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
 using System;
 using System.IO;
 using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>Each test gets its own GAME_DATA_DIR and a reset world.</summary>
 public abstract class WorldTest : IDisposable
