@@ -109,21 +109,22 @@ public static class Commands
         {
             return problem;
         }
+        bool handled;
         switch (args[0].ToLowerInvariant())
         {
             case "down":
-                EngineHost.PointerDown(target);
+                handled = EngineHost.PointerDown(target);
                 break;
             case "up":
-                EngineHost.PointerUp(target);
+                handled = EngineHost.PointerUp(target);
                 break;
             case "exit":
-                EngineHost.PointerExit(target);
+                handled = EngineHost.PointerExit(target);
                 break;
             default:
                 return "usage: pointer down|up|exit <object name> [n]";
         }
-        return "pointer " + args[0].ToLowerInvariant() + " " + target.name;
+        return handled ? "pointer " + args[0].ToLowerInvariant() + " " + target.name : target.name + " takes no pointer " + args[0].ToLowerInvariant();
     }
 
     /// <summary>The n-th (from 1) active object of that name in hierarchy order.</summary>

@@ -11,6 +11,9 @@ internal static class Gameplay
     internal static GameObject ShipPrefab { get; private set; }
     internal static Bullet BulletPrefab { get; private set; }
 
+    /// <summary>Background tile art, one sprite per layer (assets, shared by every scene build).</summary>
+    private static Sprite[] parallaxTiles;
+
     /// <summary>Builds every prefab asset. Needs Data.Load() first (the ship's stat assets).</summary>
     internal static void BuildPrefabs()
     {
@@ -19,6 +22,12 @@ internal static class Gameplay
         PrefabChunks.Build();
         BulletPrefab = PrefabShip.BuildBullet();
         ShipPrefab = PrefabShip.BuildShip();
+        parallaxTiles = new[]
+        {
+            PrefabKit.Blank("Parallax_Far", 20f, 12f),
+            PrefabKit.Blank("Parallax_Mid", 20f, 12f),
+            PrefabKit.Blank("Parallax_Near", 20f, 12f)
+        };
     }
 
     /// <summary>
@@ -92,9 +101,9 @@ internal static class Gameplay
     {
         Camera sceneCamera = MainCamera();
         GameObject root = PrefabKit.InactiveRoot("Parallax");
-        ParallaxLayer("Parallax_Far", root, sceneCamera, -0.3f, 0.4f, -30);
-        ParallaxLayer("Parallax_Mid", root, sceneCamera, -0.8f, 0.2f, -20);
-        ParallaxLayer("Parallax_Near", root, sceneCamera, -1.5f, 0f, -10);
+        ParallaxLayer("Parallax_Far", root, sceneCamera, parallaxTiles[0], -0.3f, 0.4f, -30);
+        ParallaxLayer("Parallax_Mid", root, sceneCamera, parallaxTiles[1], -0.8f, 0.2f, -20);
+        ParallaxLayer("Parallax_Near", root, sceneCamera, parallaxTiles[2], -1.5f, 0f, -10);
         root.SetActive(true);
     }
 
@@ -110,11 +119,11 @@ internal static class Gameplay
         return Camera.main;
     }
 
-    private static void ParallaxLayer(string name, GameObject parent, Camera sceneCamera, float scrollSpeed, float parallaxFactor, int sortingOrder)
+    private static void ParallaxLayer(string name, GameObject parent, Camera sceneCamera, Sprite tile, float scrollSpeed, float parallaxFactor, int sortingOrder)
     {
         GameObject layerObject = PrefabKit.Child(parent, name);
-        Transform tile1 = PrefabKit.SpriteChild(layerObject, "Tile_1", 20f, 12f, sortingOrder, 0f, 0f).transform;
-        Transform tile2 = PrefabKit.SpriteChild(layerObject, "Tile_2", 20f, 12f, sortingOrder, 20f, 0f).transform;
+        Transform tile1 = PrefabKit.Renderer(PrefabKit.Child(layerObject, "Tile_1", 0f, 0f), tile, sortingOrder).transform;
+        Transform tile2 = PrefabKit.Renderer(PrefabKit.Child(layerObject, "Tile_2", 20f, 0f), tile, sortingOrder).transform;
 
         ParallaxLayer2D layer = layerObject.AddComponent<ParallaxLayer2D>();
         layer.tile1 = tile1;

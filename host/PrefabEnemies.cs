@@ -348,6 +348,9 @@ internal static class PrefabEnemies
         Wire.Set(mine, "idleFrames", PrefabKit.Frames("MineIdle", 2, 0.8f, 0.8f));
         Wire.Set(mine, "activationFrames", PrefabKit.Frames("MineArming", 4, 0.8f, 0.8f));
         Wire.Set(mine, "explosionFxPrefab", PrefabEffects.MineExplosion);
+
+        // The mine arms itself from its zone; the activator only reports it as it scrolls in.
+        Activator(root);
         return root;
     }
 
@@ -382,6 +385,8 @@ internal static class PrefabEnemies
         Wire.Set(gun, "health", health);
         Wire.Set(gun, "firePoint", firePoint.transform);
         Wire.Set(gun, "barrel", barrel.transform);
+
+        Activator(root, gun);
         return root;
     }
 
@@ -415,6 +420,8 @@ internal static class PrefabEnemies
         Wire.Set(health, "enemyIdentity", root.GetComponent<EnemyIdentity>());
         Wire.Set(health, "visualController", visuals);
         Wire.Set(health, "behavioursToDisableOnDeath", new Behaviour[] { laser });
+
+        Activator(root, laser);
         return root;
     }
 

@@ -8,6 +8,7 @@ internal static class PrefabKit
 {
     // Layers the code masks (Bullet/EnemyBullet obstacleLayers, ShipMover2D auto-slide, Mine and
     // TurretLaser playerMask). Unity's built-in layers are 0-5; these are the project's own.
+    internal const int IgnoreRaycastLayer = 2;
     internal const int PlayerLayer = 6;
     internal const int EnemyLayer = 7;
     internal const int CaveWallLayer = 8;

@@ -44,9 +44,10 @@ internal static class PrefabShip
         PlayerHurtbox hurtboxScript = hurtboxObject.AddComponent<PlayerHurtbox>();
         Wire.Set(hurtboxScript, "playerHealth", health);
 
-        // The laser is not tagged Player: chunk triggers compare the collider's own tag.
+        // The laser is not tagged Player (chunk triggers compare the collider's own tag) and sits
+        // on Ignore Raycast, so blast overlaps (Mine) do not count its long box as the ship.
         GameObject laser = PrefabKit.Child(ship, "UltimateLaser", 0.9f, 0f);
-        laser.layer = 0;
+        laser.layer = PrefabKit.IgnoreRaycastLayer;
         PrefabKit.Box(laser, 40f, 0.6f, true, 20f, 0f);
         UltimateLaserView laserView = laser.AddComponent<UltimateLaserView>();
         LaserDamageArea laserDamage = laser.AddComponent<LaserDamageArea>();

@@ -8,7 +8,9 @@ using UnityEngine.UI;
 /// <summary>
 /// Scene 0 in code: what the scene file would hold. Every root is built inactive, its components
 /// added and their references wired, then the roots are activated in order so each Awake sees its
-/// wiring (managers first, in their execution order, as Unity would run their Awake).
+/// wiring (managers first, in their execution order, as Unity would run their Awake). The level
+/// objects from Gameplay.BuildScene activate themselves as they are built; nothing in their Awake
+/// needs the managers.
 /// </summary>
 public static class SceneBuilder
 {
@@ -33,6 +35,7 @@ public static class SceneBuilder
 
         GameAudioManager audio = Root("GameAudioManager", roots).AddComponent<GameAudioManager>();
         Art.FillClips(audio);
+        Wire.Set(audio, "debugHotkeys", true);
         Root("LocalizationManager", roots).AddComponent<LocalizationManager>();
         Root("MetaProgressionManager", roots).AddComponent<MetaProgressionManager>();
 
