@@ -145,8 +145,8 @@ internal static class PrefabEnemies
     }
 
     /// <summary>
-    /// The hull (Body) takes reduced damage, the Weakspot only while open, and the Contact trigger
-    /// reports touches for the ram; Contact is untagged so bullets pass it to the hull.
+    /// The HullCollider takes reduced damage, the Weakspot full damage only while open, and the
+    /// Contact trigger reports touches for the ram; Contact is untagged so bullets pass it by.
     /// </summary>
     private static GameObject BuildElite()
     {

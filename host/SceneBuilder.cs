@@ -60,7 +60,9 @@ public static class SceneBuilder
         Camera camera = mainCamera.AddComponent<Camera>();
 
         Transform menuTarget = Root("CameraMenuTarget", roots).transform;
-        Root("CameraFollowProxy", roots).AddComponent<CameraFollowProxy2D>();
+        // The scene frames the ship left of centre, the camera ahead of it, where the enemies hold
+        // their slots (ShooterController anchors to the camera's right edge).
+        Root("CameraFollowProxy", roots).AddComponent<CameraFollowProxy2D>().followOffset = new Vector2(3f, 0f);
 
         GameObject vcamObject = Root("CM vcam1", roots);
         CinemachineVirtualCamera vcam = vcamObject.AddComponent<CinemachineVirtualCamera>();

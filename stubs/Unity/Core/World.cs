@@ -420,6 +420,8 @@ namespace UnityEngine
 
         internal static void Frame()
         {
+            // A Destroy made between frames (by the host) belongs to the frame that just ended.
+            ProcessDestroys();
             frameCount++;
             Time.BeginFrame();
             Input.BeginFrame();
