@@ -40,7 +40,7 @@ internal static class PrefabShip
 
         GameObject hurtboxObject = PrefabKit.Child(ship, "Hurtbox");
         PrefabKit.Tag(hurtboxObject, PrefabKit.PlayerTag, PrefabKit.PlayerLayer);
-        BoxCollider2D hurtbox = PrefabKit.Box(hurtboxObject, 1.2f, 0.5f, true);
+        BoxCollider2D hurtbox = PrefabKit.Box(hurtboxObject, 1.6f, 0.8f, true);
         PlayerHurtbox hurtboxScript = hurtboxObject.AddComponent<PlayerHurtbox>();
         Wire.Set(hurtboxScript, "playerHealth", health);
 
