@@ -74,9 +74,7 @@ internal static class PrefabEnemies
         Wire.Set(controller, "visualAnimator", animator);
 
         EnemyVisualController visuals = Visuals(root, body, visualRoot, EnemyExplosionSize.Small, EnemyAudioCharacter.Drone);
-        Wire.Set(health, "enemyIdentity", root.GetComponent<EnemyIdentity>());
-        Wire.Set(health, "visualController", visuals);
-        Wire.Set(health, "behavioursToDisableOnDeath", new Behaviour[] { controller, kamikaze });
+        WireHealth(root, health, visuals, controller, kamikaze);
         Wire.Set(kamikaze, "droneHealth", health);
 
         Activator(root, controller);
@@ -107,9 +105,7 @@ internal static class PrefabEnemies
         Wire.Set(controller, "visualAnimator", animator);
 
         EnemyVisualController visuals = Visuals(root, body, visualRoot, EnemyExplosionSize.Small, EnemyAudioCharacter.Shooter);
-        Wire.Set(health, "enemyIdentity", root.GetComponent<EnemyIdentity>());
-        Wire.Set(health, "visualController", visuals);
-        Wire.Set(health, "behavioursToDisableOnDeath", new Behaviour[] { controller, gun });
+        WireHealth(root, health, visuals, controller, gun);
 
         Activator(root, controller, gun);
         return root;
@@ -135,10 +131,8 @@ internal static class PrefabEnemies
         Wire.Set(controller, "visualAnimator", animator);
 
         EnemyVisualController visuals = Visuals(root, body, visualRoot, EnemyExplosionSize.Medium, EnemyAudioCharacter.Armed);
-        Wire.Set(health, "enemyIdentity", root.GetComponent<EnemyIdentity>());
         Wire.Set(health, "visualAnimator", animator);
-        Wire.Set(health, "visualController", visuals);
-        Wire.Set(health, "behavioursToDisableOnDeath", new Behaviour[] { controller });
+        WireHealth(root, health, visuals, controller);
 
         Activator(root, controller);
         return root;
@@ -192,13 +186,11 @@ internal static class PrefabEnemies
         EnemyVisualController visuals = Visuals(root, body, visualRoot, EnemyExplosionSize.BigComposite, EnemyAudioCharacter.Elite);
         ExplosionPoints(root, 2f, 1.2f);
 
-        Wire.Set(health, "enemyIdentity", root.GetComponent<EnemyIdentity>());
         Wire.Set(health, "bodyDamageColliders", new Collider2D[] { hullCollider });
         Wire.Set(health, "weakspotColliders", new Collider2D[] { weakspotCollider });
         Wire.Set(health, "contactColliders", new Collider2D[] { contactCollider });
         Wire.Set(health, "eliteVisuals", eliteVisuals);
-        Wire.Set(health, "visualController", visuals);
-        Wire.Set(health, "behavioursToDisableOnDeath", new Behaviour[] { controller });
+        WireHealth(root, health, visuals, controller);
 
         Wire.Set(controller, "health", health);
         Wire.Set(controller, "visuals", eliteVisuals);
@@ -234,9 +226,7 @@ internal static class PrefabEnemies
         Wire.Set(gun, "muzzleFlashPrefab", PrefabEffects.MuzzleFlash);
 
         EnemyVisualController visuals = Visuals(root, body, visualRoot, EnemyExplosionSize.Medium, EnemyAudioCharacter.Escalator);
-        Wire.Set(health, "enemyIdentity", root.GetComponent<EnemyIdentity>());
-        Wire.Set(health, "visualController", visuals);
-        Wire.Set(health, "behavioursToDisableOnDeath", new Behaviour[] { controller, gun });
+        WireHealth(root, health, visuals, controller, gun);
 
         Wire.Set(controller, "health", health);
         Wire.Set(controller, "gun", gun);
@@ -307,9 +297,7 @@ internal static class PrefabEnemies
         EnemyVisualController visuals = Visuals(root, body, visual, EnemyExplosionSize.BigComposite, EnemyAudioCharacter.MiniBoss);
         ExplosionPoints(root, 3f, 1.6f);
 
-        Wire.Set(health, "enemyIdentity", root.GetComponent<EnemyIdentity>());
-        Wire.Set(health, "visualController", visuals);
-        Wire.Set(health, "behavioursToDisableOnDeath", new Behaviour[] { controller, contactDamage });
+        WireHealth(root, health, visuals, controller, contactDamage);
 
         Wire.Set(controller, "health", health);
         Wire.Set(controller, "visuals", bossVisuals);
@@ -378,9 +366,7 @@ internal static class PrefabEnemies
         Wire.Set(trigger, "turret", gun);
 
         EnemyVisualController visuals = Visuals(root, body, visualRoot, EnemyExplosionSize.Medium, EnemyAudioCharacter.Turret);
-        Wire.Set(health, "enemyIdentity", root.GetComponent<EnemyIdentity>());
-        Wire.Set(health, "visualController", visuals);
-        Wire.Set(health, "behavioursToDisableOnDeath", new Behaviour[] { gun });
+        WireHealth(root, health, visuals, gun);
 
         Wire.Set(gun, "health", health);
         Wire.Set(gun, "firePoint", firePoint.transform);
@@ -417,9 +403,7 @@ internal static class PrefabEnemies
         Wire.Set(laser, "playerMask", (LayerMask)(1 << PrefabKit.PlayerLayer));
 
         EnemyVisualController visuals = Visuals(root, body, visualRoot, EnemyExplosionSize.Medium, EnemyAudioCharacter.Turret);
-        Wire.Set(health, "enemyIdentity", root.GetComponent<EnemyIdentity>());
-        Wire.Set(health, "visualController", visuals);
-        Wire.Set(health, "behavioursToDisableOnDeath", new Behaviour[] { laser });
+        WireHealth(root, health, visuals, laser);
 
         Activator(root, laser);
         return root;
@@ -477,6 +461,14 @@ internal static class PrefabEnemies
     /// Hit flash, preplaced damage decals (light, medium, heavy) under a DamageLayer, the death
     /// explosion and the idle sound loop.
     /// </summary>
+    /// <summary>The wiring every enemy health shares: its identity, its visuals and what stops on death.</summary>
+    private static void WireHealth(GameObject root, Component health, EnemyVisualController visuals, params Behaviour[] disableOnDeath)
+    {
+        Wire.Set(health, "enemyIdentity", root.GetComponent<EnemyIdentity>());
+        Wire.Set(health, "visualController", visuals);
+        Wire.Set(health, "behavioursToDisableOnDeath", disableOnDeath);
+    }
+
     private static EnemyVisualController Visuals(GameObject root, SpriteRenderer body, GameObject visualRoot, EnemyExplosionSize size, EnemyAudioCharacter character)
     {
         GameObject damageLayer = PrefabKit.Child(visualRoot, "DamageLayer");
