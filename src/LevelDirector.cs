@@ -157,6 +157,7 @@ public class LevelDirector : MonoBehaviour
     private Coroutine autoStartRoutine;
     private Coroutine sectorRoutine;
     private Coroutine repairWindowRoutine;
+    private Action repairWindowFinished;
 
     private Vector3 currentSectorStartPosition;
     private float measuredChunkLength;
@@ -1158,6 +1159,7 @@ public class LevelDirector : MonoBehaviour
         // the window instead of an encounter.
         IsGlobalRepairWindowActive = true;
         CurrentRepairWindowProgress01 = 0f;
+        repairWindowFinished = onFinished;
 
         // Example: 1.2 repair seconds times 2.0 gives 2.4, which is also the minimum, so the
         // window lasts 2.4 s and its scrap lasts 2.4 + 4 seconds.
@@ -1227,8 +1229,8 @@ public class LevelDirector : MonoBehaviour
     {
         if (repairWindowRoutine != null)
         {
-            // Stopping the coroutine skips onFinished, so a routine waiting on it keeps waiting on
-            // its flag.
+            // Stopping the coroutine skips its own end, so its onFinished is called below and a
+            // routine waiting on it goes on.
             StopCoroutine(repairWindowRoutine);
             repairWindowRoutine = null;
         }
@@ -1240,6 +1242,12 @@ public class LevelDirector : MonoBehaviour
 
         if (verboseLogs)
             Debug.Log("[LevelDirector] Repair window skipped.");
+
+        Action finished = repairWindowFinished;
+        repairWindowFinished = null;
+
+        if (finished != null)
+            finished();
     }
 
     private void TryCompleteCurrentSector()

@@ -145,6 +145,10 @@ public class PlayerArmorBreakVisual : MonoBehaviour
             if (piece == null || piece.root == null)
                 continue;
 
+            // Only detached pieces are shown again; a piece hidden for want of a level stays hidden.
+            if (piece.detachedPermanently)
+                piece.root.SetActive(true);
+
             piece.detachedPermanently = false;
             piece.isShaking = false;
             RestoreOriginalTransform(piece);

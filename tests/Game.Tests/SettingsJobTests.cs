@@ -150,6 +150,9 @@ public class SettingsJobTests : FlowSceneTest
         Assert.True(LevelDirector.IsGlobalRepairWindowActive);
         Run("call LevelDirector.DebugSkipEncounter");
         Assert.False(LevelDirector.IsGlobalRepairWindowActive);
+        // The skipped window hands on to wave 2 as if it had run out.
+        Run("wait 1");
+        Assert.Equal(1, LevelDirector.Instance.CurrentWaveIndex);
 
         Run("call LevelDirector.DebugRestartCurrentSector");
         Run("wait 0.2");
@@ -166,6 +169,15 @@ public class SettingsJobTests : FlowSceneTest
         Assert.True(stage2.activeSelf && !stage1.activeSelf);
         Run("call ShipVisualUpgrades.ClearDamageForTest");
         Assert.False(stage2.activeSelf);
+
+        // A hit at stage 3 detaches the Hull 1 piece; the reset shows it again.
+        GameObject armor = ship.Find("VisualRoot/Armor_Lv1").gameObject;
+        Wire.Set(ship.GetComponent<PlayerArmorBreakVisual>(), "stage3DetachChance", 1f);
+        Run("call PlayerHealth.TakeDamage 6");
+        Run("wait 0.1");
+        Assert.False(armor.activeSelf);
         Assert.Contains("Armor break state reset", Logged(() => Run("call PlayerArmorBreakVisual.ResetBrokenArmorForTest")));
+        Assert.True(armor.activeSelf);
+        Assert.False(ship.Find("VisualRoot/Armor_Lv2").gameObject.activeSelf);
     }
 }
