@@ -157,7 +157,9 @@ internal static class PrefabEnemies
         EliteBodyDamageable hullDamage = hull.AddComponent<EliteBodyDamageable>();
         Wire.Set(hullDamage, "health", health);
 
-        GameObject weakspot = PrefabKit.Child(root, "Weakspot", -0.5f, 0f);
+        // The weakspot sits on the hull's front face, so a bullet from the ship meets it before the
+        // hull, which stays on while the Elite is open.
+        GameObject weakspot = PrefabKit.Child(root, "Weakspot", -0.9f, 0f);
         PrefabKit.Tag(weakspot, PrefabKit.EnemyTag, PrefabKit.EnemyLayer);
         CircleCollider2D weakspotCollider = PrefabKit.Circle(weakspot, 0.35f, true);
         EliteWeakspotDamageable weakspotDamage = weakspot.AddComponent<EliteWeakspotDamageable>();

@@ -318,11 +318,14 @@ public class EnemyJobTests : SceneTest
                 firstSpread.AddRange(now.Where(b => !flying.Contains(b)).Select(b => b.GetComponent<Rigidbody2D>().velocity));
             flying = new HashSet<EnemyBullet>(now);
 
-            // Open, a weakspot hit counts four times.
+            // Open, the ship's gun fires until its first hit, which meets the weakspot and counts
+            // four times.
             if (open && hpAfterWeakspotHit < 0)
+                ship.GetComponent<PlayerGun>().enabled = true;
+            if (hpAfterWeakspotHit < 0 && health.CurrentHp < health.MaxHp - 1)
             {
-                elite.GetComponentInChildren<EliteWeakspotDamageable>().TakeDamage(1);
                 hpAfterWeakspotHit = health.CurrentHp;
+                HoldFire();
             }
 
             // Wave enemies of the next chunks are cleared so only the elite attacks.
