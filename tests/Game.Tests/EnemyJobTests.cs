@@ -15,13 +15,19 @@ public class EnemyJobTests : SceneTest
     private GameObject ship;
     private PlayerHealth shipHealth;
 
-    /// <summary>Plays, then skips wave 1 and its repair window, so the open chunk ahead is empty.</summary>
+    /// <summary>
+    /// Plays, then skips wave 1 and its repair window with the sector's flow halted, so the open
+    /// chunk ahead is empty.
+    /// </summary>
     private void StartClearRun()
     {
         Run("click PlayButton");
         Run("wait 1.2");
         Run("call LevelDirector.DebugSkipEncounter");
         Run("wait 0.5");
+        // The sector's flow is halted first, so the skipped window hands on to no later wave.
+        LevelDirector director = Find<LevelDirector>();
+        director.StopCoroutine(Field<Coroutine>(director, "sectorRoutine"));
         Run("call LevelDirector.DebugSkipEncounter");
         ship = Find<ShipMover2D>().gameObject;
         shipHealth = ship.GetComponent<PlayerHealth>();
