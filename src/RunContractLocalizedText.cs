@@ -1,23 +1,10 @@
 using System;
-using UnityEngine;
 
 /// <summary>
-/// A contract text with a localization key and fallbacks for both languages.
+/// A contract text with a localization key and fallbacks for both languages; it resolves by the
+/// same rules as an achievement text.
 /// </summary>
 [Serializable]
-public class RunContractLocalizedText
+public class RunContractLocalizedText : AchievementLocalizedText
 {
-    [Tooltip("Optional key from localization.json.")]
-    public string key;
-
-    [TextArea(1, 4)]
-    public string russianFallback;
-
-    [TextArea(1, 4)]
-    public string englishFallback;
-
-    public string Resolve()
-    {
-        return RunContractLocalization.Resolve(key, russianFallback, englishFallback);
-    }
 }
