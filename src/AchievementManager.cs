@@ -390,8 +390,12 @@ public sealed class AchievementManager : MonoBehaviour
 
         ResolveReferences();
 
-        if (metaProgression != null)
-            metaProgression.ProgressChanged += HandleMetaProgressChanged;
+        // Evaluation needs the progression manager, so without it nothing is attached and a later
+        // Start or OnEnable tries again.
+        if (metaProgression == null)
+            return;
+
+        metaProgression.ProgressChanged += HandleMetaProgressChanged;
 
         if (threatArchiveManager != null)
             threatArchiveManager.ArchiveChanged += HandleArchiveChanged;

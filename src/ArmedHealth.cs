@@ -57,8 +57,12 @@ public class ArmedHealth : MonoBehaviour, IDamageableWithInfo, IEnemyHealthInfo
 
         if (enemyIdentity == null)
         {
-            enemyIdentity = GetComponent<EnemyIdentity>() ??
-                            GetComponentInParent<EnemyIdentity>();
+            enemyIdentity = GetComponent<EnemyIdentity>();
+        }
+
+        if (enemyIdentity == null)
+        {
+            enemyIdentity = GetComponentInParent<EnemyIdentity>();
         }
 
         // Armor that starts hidden counts as already broken, so no fly-off piece is ever spawned

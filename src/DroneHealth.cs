@@ -46,7 +46,9 @@ public class DroneHealth : MonoBehaviour, IDamageableWithInfo, IEnemyHealthInfo
             visualController = GetComponentInChildren<EnemyVisualController>();
 
         if (enemyIdentity == null)
-            enemyIdentity = GetComponent<EnemyIdentity>() ?? GetComponentInParent<EnemyIdentity>();
+            enemyIdentity = GetComponent<EnemyIdentity>();
+        if (enemyIdentity == null)
+            enemyIdentity = GetComponentInParent<EnemyIdentity>();
     }
 
     public void TakeDamage(int amount)

@@ -83,7 +83,9 @@ public class EliteHealth : MonoBehaviour, IDamageableWithInfo, IEnemyHealthInfo
         if (visualController == null)
             visualController = GetComponentInChildren<EnemyVisualController>(true);
         if (enemyIdentity == null)
-            enemyIdentity = GetComponent<EnemyIdentity>() ?? GetComponentInParent<EnemyIdentity>();
+            enemyIdentity = GetComponent<EnemyIdentity>();
+        if (enemyIdentity == null)
+            enemyIdentity = GetComponentInParent<EnemyIdentity>();
 
         // Starts closed: weakspot colliders off and body colliders on, whatever the scene had
         // enabled.

@@ -29,7 +29,9 @@ public class EnemyProximityActivator : MonoBehaviour
         if (targetCamera == null) targetCamera = Camera.main;
 
         if (enemyIdentity == null)
-            enemyIdentity = GetComponent<EnemyIdentity>() ?? GetComponentInParent<EnemyIdentity>();
+            enemyIdentity = GetComponent<EnemyIdentity>();
+        if (enemyIdentity == null)
+            enemyIdentity = GetComponentInParent<EnemyIdentity>();
 
         // Runs in Awake so the enemy stays inert from its first frame, before any other
         // component's Start can act.

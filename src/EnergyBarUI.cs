@@ -56,10 +56,10 @@ public class EnergyBarUI : MonoBehaviour
 
         if (found == null) return;
 
-        // Re-hooking the same instance is skipped, which keeps one subscription per instance.
-        if (energy == found) return;
+        // The same instance is hooked again, since OnDisable unhooked it; Hook removes the handler
+        // first, so it keeps one subscription per instance.
+        if (energy != found) Unhook();
 
-        Unhook();
         energy = found;
         Hook();
     }

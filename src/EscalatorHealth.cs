@@ -56,7 +56,9 @@ public class EscalatorHealth : MonoBehaviour, IDamageableWithInfo, IDamageable, 
             visualController = GetComponentInChildren<EnemyVisualController>(true);
 
         if (enemyIdentity == null)
-            enemyIdentity = GetComponent<EnemyIdentity>() ?? GetComponentInParent<EnemyIdentity>();
+            enemyIdentity = GetComponent<EnemyIdentity>();
+        if (enemyIdentity == null)
+            enemyIdentity = GetComponentInParent<EnemyIdentity>();
     }
 
     public void TransformNow()

@@ -82,8 +82,9 @@ public sealed class GameAudioLoop : MonoBehaviour
             fadeSpeed * Time.unscaledDeltaTime
         );
 
-        // Destroy(this) removes only this component; the AudioSource stays on the object.
-        if (!isOn && source.volume <= 0.001f)
+        // Destroy(this) removes only this component; the AudioSource stays on the object. A loop
+        // that was never started stays, so a later SetOn can still play it.
+        if (!isOn && source.isPlaying && source.volume <= 0.001f)
         {
             source.Stop();
 

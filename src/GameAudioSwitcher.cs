@@ -41,6 +41,10 @@ public class GameAudioPanelMusicSwitcher : MonoBehaviour
 
     private void Update()
     {
+        // Without a panel only the Notify methods switch music, so there is nothing to poll.
+        if (menuPanel == null)
+            return;
+
         bool panelOpen = IsPanelOpen();
 
         if (panelOpen == lastPanelOpen)

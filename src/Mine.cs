@@ -108,7 +108,12 @@ public class Mine : MonoBehaviour, IDamageableWithInfo, IEnemyHealthInfo
 
         if (enemyIdentity == null)
         {
-            enemyIdentity = GetComponent<EnemyIdentity>() ?? GetComponentInParent<EnemyIdentity>();
+            enemyIdentity = GetComponent<EnemyIdentity>();
+        }
+
+        if (enemyIdentity == null)
+        {
+            enemyIdentity = GetComponentInParent<EnemyIdentity>();
         }
 
         // Captured once in Awake; the arming pulse scales relative to this value and Explode

@@ -89,7 +89,9 @@ public class MiniBossController : MonoBehaviour
             beam = GetComponentInChildren<BossBeam>(true);
 
         if (enemyIdentity == null)
-            enemyIdentity = GetComponent<EnemyIdentity>() ?? GetComponentInParent<EnemyIdentity>();
+            enemyIdentity = GetComponent<EnemyIdentity>();
+        if (enemyIdentity == null)
+            enemyIdentity = GetComponentInParent<EnemyIdentity>();
 
         AutoWire();
     }

@@ -60,6 +60,16 @@ public sealed class MobileHoldButton : MonoBehaviour,
         ReleaseAllPointers();
     }
 
+    /// <summary>
+    /// Losing focus resets the shared counters, and no pointer-up may follow for the held touches,
+    /// so they are released here too.
+    /// </summary>
+    private void OnApplicationFocus(bool hasFocus)
+    {
+        if (!hasFocus)
+            ReleaseAllPointers();
+    }
+
     private void ReleasePointer(PointerEventData eventData)
     {
         if (eventData == null)

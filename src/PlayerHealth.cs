@@ -205,10 +205,10 @@ public class PlayerHealth : MonoBehaviour
             return 0;
 
         // The cap is clamped to the range 1 to maxHP. Example: at 2/5 HP, healing 4 with a cap of
-        // 3 gives 3 HP and returns 1.
+        // 3 gives 3 HP and returns 1; HP already above the cap stays as it is.
         int allowedMax = Mathf.Clamp(healCap, 1, maxHP);
         int before = currentHP;
-        currentHP = Mathf.Clamp(currentHP + amount, 0, allowedMax);
+        currentHP = Mathf.Max(before, Mathf.Clamp(currentHP + amount, 0, allowedMax));
         int healedAmount = currentHP - before;
 
         // No event is raised when nothing was restored.

@@ -84,9 +84,13 @@ public class PlayerHitFeedback : MonoBehaviour
 
         if (enableWhiteFlash && whiteFlashMaterial != null)
         {
-            // A new hit restarts the flash instead of running two overlapping routines.
+            // A new hit restarts the flash instead of running two overlapping routines. The
+            // stopped flash may be in its white phase, so the originals are put back first.
             if (flashRoutine != null)
+            {
                 StopCoroutine(flashRoutine);
+                RestoreMaterials();
+            }
 
             flashRoutine = StartCoroutine(WhiteFlashRoutine());
         }

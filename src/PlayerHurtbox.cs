@@ -15,7 +15,9 @@ public class PlayerHurtbox : MonoBehaviour
         if (playerHealth == null) return;
 
         // The damage component may sit on the collider or on one of its parents.
-        DamageOnTouch dmg = other.GetComponent<DamageOnTouch>() ?? other.GetComponentInParent<DamageOnTouch>();
+        DamageOnTouch dmg = other.GetComponent<DamageOnTouch>();
+        if (dmg == null)
+            dmg = other.GetComponentInParent<DamageOnTouch>();
         if (dmg == null)
             return;
 

@@ -48,7 +48,12 @@ public class QuitGameButton : MonoBehaviour
         if (logInEditor)
             Debug.Log("[QuitGameButton] Application.Quit()", this);
 
-        // In the editor this call does nothing.
+#if UNITY_WEBGL && !UNITY_EDITOR
+        // A browser build cannot close itself, so the player is told to close the tab.
+        ShowWebGlMessage();
+#endif
+
+        // In the editor and in a browser this call does nothing.
         Application.Quit();
     }
 

@@ -71,9 +71,7 @@ public class SpriteFlipbookLoop : MonoBehaviour
         float dt = useUnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime;
         timer += dt;
 
-        // actualFps is at least 1 after Restart, so the frame duration is never infinite. If Play
-        // is used without an earlier Restart, actualFps is 0, the duration is infinite, and the
-        // frame never advances.
+        // actualFps is at least 1 after Restart or Play, so the frame duration is never infinite.
         float frameDuration = 1f / actualFps;
 
         // The loop catches up on frames after a long frame; for example, 0.25 s at 12 fps advances
@@ -130,6 +128,10 @@ public class SpriteFlipbookLoop : MonoBehaviour
         // Play resumes from the current frame and timer instead of resetting them.
         if (!isPlaying)
         {
+            // Without an earlier Restart the rate is still 0, so the base rate is taken.
+            if (actualFps <= 0f)
+                actualFps = Mathf.Max(1f, framesPerSecond);
+
             isPlaying = true;
             ApplyFrame();
         }

@@ -234,9 +234,12 @@ public sealed class ThreatArchiveUI : MonoBehaviour
 
     private void EnsureCardCount()
     {
-        int requiredCount = archiveManager.Database.Count;
-        // Compared against Database.Count, which includes null slots, so a database with nulls
-        // rebuilds on every refresh.
+        // Null slots get no card, so only the non-null entries are counted.
+        int requiredCount = 0;
+        for (int i = 0; i < archiveManager.Database.Count; i++)
+            if (archiveManager.Database.Entries[i] != null)
+                requiredCount++;
+
         if (spawnedEntries.Count == requiredCount)
             return;
 

@@ -42,7 +42,9 @@ public class TurretHealth : MonoBehaviour, IDamageableWithInfo, IEnemyHealthInfo
             visualController = GetComponentInChildren<EnemyVisualController>(true);
 
         if (enemyIdentity == null)
-            enemyIdentity = GetComponent<EnemyIdentity>() ?? GetComponentInParent<EnemyIdentity>();
+            enemyIdentity = GetComponent<EnemyIdentity>();
+        if (enemyIdentity == null)
+            enemyIdentity = GetComponentInParent<EnemyIdentity>();
     }
 
     public void TakeDamage(int amount)

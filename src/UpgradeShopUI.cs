@@ -146,6 +146,9 @@ public class UpgradeShopUI : MonoBehaviour
         if (GameAudioManager.I != null)
             GameAudioManager.I.PlayMusic(GameMusicType.Level, 0.35f);
 
+        if (hideGameplayHudWhileShopOpen)
+            SetGameplayHudVisible(true);
+
         gameObject.SetActive(false);
     }
 

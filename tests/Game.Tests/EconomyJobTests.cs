@@ -57,5 +57,11 @@ public class EconomyJobTests : FlowSceneTest
         Assert.Equal("Lv 0/7", Shown("LevelText", 1));
         Assert.Equal(6, PreviewShip.GetComponent<PlayerHealth>().MaxHP);
         Assert.Equal("Coins: 80", Shown("CoinsText"));
+
+        // Closing the shop without Play brings back the gameplay HUD it hid.
+        Assert.Null(Shown("EnergyText"));
+        Run("call GameFlowManager.CloseShopAndResume");
+        Assert.Null(Shown("CoinsText"));
+        Assert.NotNull(Shown("EnergyText"));
     }
 }

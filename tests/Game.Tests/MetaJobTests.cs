@@ -71,6 +71,12 @@ public class MetaJobTests : FlowSceneTest
         // The database the archive reads holds the eight default entries, which validate cleanly.
         string log = Logged(() => Run("call ThreatArchiveDatabaseSO.ValidateDatabase"));
         Assert.Equal("[ThreatArchiveDatabase] Validation finished. Entries: 8.", log.Trim());
+
+        // An empty slot in the database gets no card, and the list settles on one card per entry.
+        Wire.Set(Data.ThreatArchiveDatabase, "entries", Data.ThreatArchiveDatabase.Entries.Append(null).ToList());
+        Run("call ThreatArchiveUI.RefreshAll");
+        Run("wait 0.1");
+        Assert.Equal(8, Find<ThreatArchiveUI>().GetComponentsInChildren<ThreatArchiveEntryUI>(true).Length);
     }
 
     // Job 33

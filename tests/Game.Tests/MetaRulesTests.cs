@@ -125,6 +125,26 @@ public class MetaRulesTests : SceneTest
         Assert.Null(MetaProgressionManager.Instance.GetAchievementProgress("no_such_achievement"));
     }
 
+    [Fact]
+    public void AchievementsFollowProgressWhenTheProgressionManagerStartsAfterThem()
+    {
+        UnityEngine.Object.Destroy(AchievementManager.Instance.gameObject);
+        UnityEngine.Object.Destroy(MetaProgressionManager.Instance.gameObject);
+        UnityEngine.Object.Destroy(ThreatArchiveManager.Instance.gameObject);
+        EngineHost.Step(1);
+
+        // Its OnEnable finds no progression manager yet; the one made next is found at Start.
+        GameObject early = new GameObject("AchievementManager");
+        early.SetActive(false);
+        Wire.Set(early.AddComponent<AchievementManager>(), "database", Data.AchievementDatabase);
+        early.SetActive(true);
+        new GameObject("MetaProgressionManager").AddComponent<MetaProgressionManager>();
+        EngineHost.Step(1);
+
+        MetaProgressionManager.Instance.DebugAddScrapEarned(Data.AchievementDatabase.GetById("total_scrap_earned_1").targetValue);
+        Assert.True(MetaProgressionManager.Instance.GetAchievementProgress("total_scrap_earned_1").completed);
+    }
+
     // ---- archive states ----
 
     [Fact]

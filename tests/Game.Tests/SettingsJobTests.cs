@@ -32,6 +32,18 @@ public class SettingsJobTests : FlowSceneTest
         Assert.True(music.isPlaying);
         Assert.Equal("0.85", Run("call GameAudioManager.GetSfxVolumeMultiplier"));
 
+        // A loop made silent waits for SetOn, and a switcher without a panel keeps the music it
+        // was told to play.
+        GameAudioLoop loop = GameAudioManager.I.CreateLoop(null, music.clip, 0.5f, playOnStart: false);
+        GameAudioPanelMusicSwitcher switcher = Make<GameAudioPanelMusicSwitcher>();
+        Run("wait 0.1");
+        loop.SetOn(true);
+        Assert.True(loop != null && loop.GetComponent<AudioSource>().isPlaying);
+        switcher.NotifyPanelOpened();
+        Run("wait 1");
+        Assert.Equal("musicMenu", music.clip.name);
+        Object.Destroy(switcher.gameObject);
+
         Run("click MusicToggleButton");
         Run("click SoundsToggleButton");
         Assert.Equal("Music: OFF", Shown("MusicToggleButtonText"));
@@ -93,6 +105,19 @@ public class SettingsJobTests : FlowSceneTest
         Run("wait 0.5");
         Assert.All(layers, layer => Assert.False(layer.IsPaused));
         Assert.NotEqual(tile, layers[0].tile1.position);
+
+        // A flipbook started with Play and no Restart still moves on to its next frame.
+        GameObject flipbookObject = new GameObject("Flipbook");
+        flipbookObject.SetActive(false);
+        SpriteRenderer frameRenderer = flipbookObject.AddComponent<SpriteRenderer>();
+        SpriteFlipbookLoop flipbook = flipbookObject.AddComponent<SpriteFlipbookLoop>();
+        Sprite[] frames = { TestKit.BlankSprite(), TestKit.BlankSprite() };
+        Wire.Set(flipbook, "frames", frames);
+        Wire.Set(flipbook, "playOnEnable", false);
+        flipbookObject.SetActive(true);
+        flipbook.Play();
+        Run("wait 0.1");
+        Assert.Same(frames[1], frameRenderer.sprite);
     }
 
     // Job 38

@@ -153,6 +153,16 @@ public class ShipJobTests : SceneTest
         Run("key K");
         Run("wait 0.02");
         Assert.NotEqual("0", Run("call CinemachineBasicMultiChannelPerlin.m_AmplitudeGain"));
+
+        // A second flash that starts in the first one's white phase still ends on the ship's own
+        // materials.
+        SpriteRenderer[] sprites = ship.Find("VisualRoot").GetComponentsInChildren<SpriteRenderer>(false);
+        Material[] own = sprites.Select(s => s.sharedMaterial).ToArray();
+        Run("call PlayerHitFeedback.PlayHitFeedback");
+        Run("wait 0.03");
+        Run("call PlayerHitFeedback.PlayHitFeedback");
+        Run("wait 0.5");
+        Assert.Equal(own, sprites.Select(s => s.sharedMaterial));
     }
 
     // Job 15
@@ -181,6 +191,11 @@ public class ShipJobTests : SceneTest
             Assert.Contains(repairs.Items, r => r.source == RepairSource.WindowAutoRepair);
             Assert.All(repairs.Items, r => Assert.Equal(1, r.amount));
             Assert.Equal(1 + repairs.Items.Count, health.CurrentHP);
+
+            // A heal capped below the current HP leaves it as it is.
+            int hp = health.CurrentHP;
+            health.Heal(1, hp - 1);
+            Assert.Equal(hp, health.CurrentHP);
         }
     }
 
@@ -210,6 +225,13 @@ public class ShipJobTests : SceneTest
         Assert.Contains("UltimateFill: fill 0.00", screen);
         Assert.Contains("MaxHP: 8", screen);
         Assert.Contains("VerticalSpeed: 3.45", screen);
+
+        // The energy bar hidden and shown again still follows the ship's energy.
+        GameObject energyBar = Object.FindFirstObjectByType<EnergyBarUI>().gameObject;
+        energyBar.SetActive(false);
+        energyBar.SetActive(true);
+        Run("call PlayerEnergy.AddEnergy 40");
+        Assert.Contains("EnergyText: 40/100", Run("screen"));
     }
 }
 
