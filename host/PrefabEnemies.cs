@@ -339,7 +339,7 @@ internal static class PrefabEnemies
         Wire.Set(mine, "activationFrames", PrefabKit.Frames("MineArming", 4, 0.8f, 0.8f));
         Wire.Set(mine, "explosionFxPrefab", PrefabEffects.MineExplosion);
 
-        // The mine arms itself from its zone; the activator only reports it as it scrolls in.
+        // The activator keeps the mine and its zone off until it scrolls in, then reports it.
         Activator(root);
         return root;
     }

@@ -71,10 +71,16 @@ public class ArmedHealth : MonoBehaviour, IDamageableWithInfo, IEnemyHealthInfo
 
         if (visualAnimator != null)
         {
-            // Runs after the animator's own Awake only if Unity ordered it so; otherwise the
-            // animator's SetArmorVisible(true) overrides this.
+            // The animator's own Awake may run after this one and show the armor again, so Start
+            // sets it once more.
             visualAnimator.SetArmorVisible(armorStartsVisible);
         }
+    }
+
+    private void Start()
+    {
+        if (visualAnimator != null)
+            visualAnimator.SetArmorVisible(!armorBroken);
     }
 
     public void TakeDamage(int amount)

@@ -105,7 +105,13 @@ public class EncounterDirector : MonoBehaviour
         }
 
         currentCompletionCallback = onCompleted;
-        currentRoutine = StartCoroutine(EncounterRoutine(plan, chunk, sectorIndex, chunkIndex));
+        currentRoutine = null;
+        Coroutine routine = StartCoroutine(EncounterRoutine(plan, chunk, sectorIndex, chunkIndex));
+
+        // An encounter that completes in its first step has cleared the handle, and its callback
+        // may already have started the next encounter, whose handle stays.
+        if (IsRunning && currentRoutine == null)
+            currentRoutine = routine;
     }
 
     public void NotifyEnemyReleased(EnemyRuntimeMarker marker)
@@ -493,10 +499,8 @@ public class EncounterDirector : MonoBehaviour
                     continue;
                 }
 
-                // A spawn count of zero or less is counted as one here, but the spawn loop runs
-                // count times, so such an entry spawns nothing while still adding one to the
-                // expected total.
-                count += Mathf.Max(1, spawn.count);
+                // A spawn count of zero or less spawns nothing, so it adds nothing to the total.
+                count += Mathf.Max(0, spawn.count);
             }
         }
 

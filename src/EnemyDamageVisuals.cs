@@ -52,6 +52,7 @@ public class EnemyDamageVisuals : MonoBehaviour
 
     private readonly List<Transform> usedSlots = new List<Transform>();
     private readonly List<SpriteRenderer> usedPreplacedDecals = new List<SpriteRenderer>();
+    private readonly List<GameObject> spawnedDecals = new List<GameObject>();
     private readonly Dictionary<SpriteRenderer, Color> originalColors = new Dictionary<SpriteRenderer, Color>();
 
     private bool lightStageApplied;
@@ -250,6 +251,14 @@ public class EnemyDamageVisuals : MonoBehaviour
             }
         }
 
+        // Decals spawned on the root, when there is no damage layer, are removed here as well.
+        for (int i = 0; i < spawnedDecals.Count; i++)
+        {
+            if (spawnedDecals[i] != null)
+                Destroy(spawnedDecals[i]);
+        }
+
+        spawnedDecals.Clear();
         HideAllPreplacedDecals();
 
         usedSlots.Clear();
@@ -338,6 +347,7 @@ public class EnemyDamageVisuals : MonoBehaviour
         // Each slot holds at most one decal until ClearDamage. Once every slot is used,
         // GetFreeRandomSlot returns null.
         usedSlots.Add(slot);
+        spawnedDecals.Add(obj);
     }
 
     private void ApplySortingToPreplacedDecals()

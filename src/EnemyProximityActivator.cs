@@ -33,6 +33,11 @@ public class EnemyProximityActivator : MonoBehaviour
         if (enemyIdentity == null)
             enemyIdentity = GetComponentInParent<EnemyIdentity>();
 
+        // With nothing assigned, every child Behaviour that is on now is toggled, so ones that are
+        // meant to stay off are left alone.
+        if (enableBehaviours == null || enableBehaviours.Length == 0)
+            enableBehaviours = System.Array.FindAll(GetComponentsInChildren<Behaviour>(true), b => b.enabled);
+
         // Runs in Awake so the enemy stays inert from its first frame, before any other
         // component's Start can act.
         SetEnabled(false);
@@ -48,12 +53,6 @@ public class EnemyProximityActivator : MonoBehaviour
 
         if (playerMover == null && player != null)
             playerMover = player.GetComponent<ShipMover2D>();
-
-        // With nothing assigned, every child Behaviour is toggled on activation, but only after
-        // Awake has already run SetEnabled(false) on the empty list, so they are not disabled
-        // beforehand.
-        if (enableBehaviours == null || enableBehaviours.Length == 0)
-            enableBehaviours = GetComponentsInChildren<Behaviour>(true);
     }
 
     private void Update()

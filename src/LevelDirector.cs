@@ -1577,9 +1577,12 @@ public class LevelDirector : MonoBehaviour
         // chunk's end.
         while (lastSpawnedChunkIndex < targetChunkIndex)
         {
-            // If the spawn fails here, lastSpawnedChunkIndex does not advance and this loop does
-            // not end.
+            // If the spawn fails here, lastSpawnedChunkIndex does not advance and the loop stops
+            // instead of asking again.
+            int before = lastSpawnedChunkIndex;
             SpawnRuntimeChunk(lastSpawnedChunkIndex + 1);
+            if (lastSpawnedChunkIndex == before)
+                break;
         }
     }
 

@@ -365,6 +365,6 @@ public class MiniBossVisuals : MonoBehaviour
             );
 
         visualRoot.localRotation =
-            Quaternion.Euler(0f, 0f, currentTilt);
+            baseLocalRotation * Quaternion.Euler(0f, 0f, currentTilt);
     }
 }

@@ -191,6 +191,13 @@ public class EnemyJobTests : SceneTest
             EnemyKillEvent kill = Assert.Single(kills.Items);
             Assert.Equal(("armed", KillSource.MainGun), (kill.enemyId, kill.source));
         }
+
+        // Armor set to start hidden stays hidden after the animator, which wakes later, shows it.
+        GameObject prefab = Field<EnemyPrefabCatalog>(Find<LevelDirector>(), "enemyPrefabs").GetPrefab(LevelEnemyId.Armed);
+        Wire.Set(prefab.GetComponent<ArmedHealth>(), "armorStartsVisible", false);
+        GameObject bare = Spawn(LevelEnemyId.Armed, 30f, 3f);
+        Run("wait 0.05");
+        Assert.False(bare.GetComponentsInChildren<SpriteRenderer>(true).Single(r => r.name == "Armor").enabled);
     }
 
     // Job 24
@@ -225,8 +232,14 @@ public class EnemyJobTests : SceneTest
     public void Job25_ShotMineBlowsUpAwayFromTheShipAndAPassedMineArmsAndHitsIt()
     {
         StartClearRun();
+        // Far beyond the camera a mine and its zone sleep, as the activator's other enemies do.
+        GameObject asleep = Spawn(LevelEnemyId.Mine, 40f, 0f);
+        Run("wait 0.05");
+        Assert.False(asleep.GetComponent<Mine>().enabled || asleep.GetComponentInChildren<MineTriggerZone>().enabled);
+        UnityEngine.Object.Destroy(asleep);
+
         // One mine in the gun's line of fire, one above it that only the ship's pass can set off.
-        GameObject shot = Spawn(LevelEnemyId.Mine, 9f, 0f);
+        GameObject shot = Spawn(LevelEnemyId.Mine, 12f, 0f);
         GameObject passed = Spawn(LevelEnemyId.Mine, 16f, 1.5f);
         int blasts = 0;
         bool blasting = false;

@@ -32,6 +32,21 @@ public class LevelJobTests : SceneTest
             ShipRun.WaitUntil(() => Object.FindFirstObjectByType<MiniBossController>() != null, 5f, "the command ship spawns");
             Assert.True(director.CurrentSectorProgress01 >= 12f / 13f - 0.001f);
         }
+
+        // An encounter that an empty one's completion starts can still be skipped, and ends once.
+        EnemyPrefabCatalog catalog = new EnemyPrefabCatalog();
+        Wire.Set(catalog, "dronePrefab", PrefabEnemies.Drone);
+        EncounterDirector encounters = new GameObject("Encounters").AddComponent<EncounterDirector>();
+        encounters.Initialize(catalog, null, null, false);
+        ChunkEncounterPlan next = new ChunkEncounterPlan(LevelChunkKind.Straight, 1, 1f, false);
+        next.AddWave(new EncounterWave("Next", 5f, 0f));
+        next.waves[0].AddSpawn(new EnemySpawnEntry(LevelEnemyId.Drone, 1, 0f, 0f, Vector2.zero, Vector2.zero, 0f, false, LevelSpawnPointRole.Any));
+        int completions = 0;
+        encounters.RunEncounter(new ChunkEncounterPlan(LevelChunkKind.Straight, 0, 1f, false), null, 0, 0,
+            () => encounters.RunEncounter(next, null, 0, 1, () => completions++));
+        encounters.SkipActiveEncounter();
+        Run("wait 6");
+        Assert.Equal((1, 0), (completions, encounters.ActiveEnemyCount));
     }
 
     // Job 18
@@ -71,6 +86,12 @@ public class LevelJobTests : SceneTest
         }
 
         ShipRun.WaitUntil(() => cave == null, 5f, "the cave is unloaded behind the ship");
+
+        // With no chunk prefab to stream, a restarted sector goes on without chunks.
+        Wire.Set(LevelDirector.Instance, "straightChunkPrefabs", new GameObject[0]);
+        Run("call LevelDirector.DebugRestartCurrentSector");
+        Run("wait 0.1");
+        Assert.Empty(ChunkNumbers(chunks));
     }
 
     // Job 19

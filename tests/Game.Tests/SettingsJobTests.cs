@@ -118,6 +118,20 @@ public class SettingsJobTests : FlowSceneTest
         flipbook.Play();
         Run("wait 0.1");
         Assert.Same(frames[1], frameRenderer.sprite);
+
+        // A decal spawned on an enemy without a damage layer goes when the damage is cleared.
+        GameObject enemy = new GameObject("Enemy");
+        enemy.SetActive(false);
+        EnemyDamageVisuals damage = enemy.AddComponent<EnemyDamageVisuals>();
+        Wire.Set(damage, "usePreplacedDecals", false);
+        Wire.Set(damage, "damageSlots", new[] { new GameObject("Slot").transform });
+        Wire.Set(damage, "lightDecals", frames);
+        enemy.SetActive(true);
+        damage.ApplyByHp(5f, 10f);
+        Assert.NotNull(enemy.transform.Find("DamageDecal"));
+        damage.ClearDamage();
+        Run("wait 0.05");
+        Assert.Null(enemy.transform.Find("DamageDecal"));
     }
 
     // Job 38
