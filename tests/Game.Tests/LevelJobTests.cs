@@ -36,7 +36,7 @@ public class LevelJobTests : SceneTest
         // An encounter that an empty one's completion starts can still be skipped, and ends once.
         EnemyPrefabCatalog catalog = new EnemyPrefabCatalog();
         Wire.Set(catalog, "dronePrefab", PrefabEnemies.Drone);
-        EncounterDirector encounters = new GameObject("Encounters").AddComponent<EncounterDirector>();
+        EncounterDirector encounters = Make<EncounterDirector>();
         encounters.Initialize(catalog, null, null, false);
         ChunkEncounterPlan next = new ChunkEncounterPlan(LevelChunkKind.Straight, 1, 1f, false);
         next.AddWave(new EncounterWave("Next", 5f, 0f));

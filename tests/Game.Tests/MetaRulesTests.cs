@@ -138,7 +138,7 @@ public class MetaRulesTests : SceneTest
         early.SetActive(false);
         Wire.Set(early.AddComponent<AchievementManager>(), "database", Data.AchievementDatabase);
         early.SetActive(true);
-        new GameObject("MetaProgressionManager").AddComponent<MetaProgressionManager>();
+        Make<MetaProgressionManager>();
         EngineHost.Step(1);
 
         MetaProgressionManager.Instance.DebugAddScrapEarned(Data.AchievementDatabase.GetById("total_scrap_earned_1").targetValue);
