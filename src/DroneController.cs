@@ -145,8 +145,9 @@ public class DroneController : MonoBehaviour
             Mathf.Sin((Time.time - spawnTime) * bobFrequency * Mathf.PI * 2f) * bobAmplitude;
 
         // Velocity is chosen to reach the target height in exactly one physics step, so the bob
-        // follows the sine curve directly.
-        float vy = (targetY - rb.position.y) / Time.fixedDeltaTime;
+        // follows the sine curve directly; the turn speed cap brings the drone back after a charge.
+        float vy = Mathf.Clamp((targetY - rb.position.y) / Time.fixedDeltaTime,
+            -maxTurnVerticalSpeed, maxTurnVerticalSpeed);
 
         rb.velocity = new Vector2(vx, vy);
     }
@@ -155,7 +156,8 @@ public class DroneController : MonoBehaviour
     {
         float vx = -baseSpeed * slowDownSpeedMultiplier;
 
-        float vy = (cruiseCenterY - rb.position.y) / Time.fixedDeltaTime;
+        float vy = Mathf.Clamp((cruiseCenterY - rb.position.y) / Time.fixedDeltaTime,
+            -maxTurnVerticalSpeed, maxTurnVerticalSpeed);
 
         rb.velocity = new Vector2(vx, vy);
     }

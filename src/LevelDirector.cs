@@ -158,6 +158,7 @@ public class LevelDirector : MonoBehaviour
     private Coroutine sectorRoutine;
     private Coroutine repairWindowRoutine;
     private Action repairWindowFinished;
+    private Sprite debugCircleSprite;
 
     private Vector3 currentSectorStartPosition;
     private float measuredChunkLength;
@@ -2243,7 +2244,10 @@ public class LevelDirector : MonoBehaviour
             circle.transform.localScale = Vector3.one * 0.65f;
 
             SpriteRenderer sr = circle.AddComponent<SpriteRenderer>();
-            sr.sprite = CreateDebugCircleSprite();
+            // One sprite is made for all debug circles, so cleared rewards leave no texture behind.
+            if (debugCircleSprite == null)
+                debugCircleSprite = CreateDebugCircleSprite();
+            sr.sprite = debugCircleSprite;
 
             // A visual pickup marker must stay in front of the parallax background.
             sr.sortingOrder = 250;

@@ -483,6 +483,7 @@ public class MetaProgressionManager : MonoBehaviour
 
         runActive = false;
         currentRunSectionIndex = Mathf.Max(0, evt.sectionIndex);
+        stats.ApplyRunEnded(evt);
         CommitProgressChange();
     }
 

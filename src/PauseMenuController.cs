@@ -148,11 +148,12 @@ public sealed class PauseMenuController : MonoBehaviour
         }
         else
         {
-            // With no flow manager, time scale is restored here and the exit flag cleared so the
-            // menu stays usable.
+            // With no flow manager, time scale is restored here so the menu stays usable.
             Time.timeScale = 1f;
-            exitInProgress = false;
         }
+
+        // The exit is handed on, so the flag is cleared and the next run can pause again.
+        exitInProgress = false;
     }
 
     private IEnumerator ResumeAfterPanelClose()

@@ -258,8 +258,9 @@ public class PlayerExhaustVisual : MonoBehaviour
             flipbook.gameObject.SetActive(true);
             flipbook.enabled = true;
 
-            if (menuPreviewMode)
-                flipbook.SetUseUnscaledTime(menuPreviewUseUnscaledTime);
+            // Outside the menu preview the flipbooks go back to scaled time, so they stop with the
+            // game.
+            flipbook.SetUseUnscaledTime(menuPreviewMode && menuPreviewUseUnscaledTime);
 
             // Forced refreshes restart the animation from its first frame, while change-driven
             // refreshes continue it.

@@ -25,6 +25,15 @@ public sealed class PlayerMetaStats
         Global.bestReachedSection = Math.Max(Global.bestReachedSection, evt.sectionIndex + 1);
     }
 
+    public void ApplyRunEnded(RunEndEvent evt)
+    {
+        Global.bestReachedSection = Math.Max(Global.bestReachedSection, evt.sectionIndex + 1);
+
+        // A run that ends on a completed section or level also records that section as completed.
+        if (evt.reason == RunEndReason.SectionComplete || evt.reason == RunEndReason.LevelComplete)
+            Global.bestCompletedSection = Math.Max(Global.bestCompletedSection, evt.sectionIndex + 1);
+    }
+
     public void ApplyEnemyEncountered(EnemyEncounterEvent evt)
     {
         EnemyArchiveProgressSave archive = GetOrCreateEnemyProgress(evt.enemyId);

@@ -239,11 +239,6 @@ public class UpgradeShopItemUI : MonoBehaviour
     private void OnDowngradeClicked()
     {
         if (shop == null || def == null) return;
-
-        // The click sound plays only on downgrade; buy leaves any feedback to TryBuy.
-        if (GameAudioManager.I != null)
-            GameAudioManager.I.PlayUIButtonClick();
-
         shop.TryDowngrade(def);
     }
 }

@@ -33,6 +33,11 @@ public class MetaJobTests : FlowSceneTest
         EnemyArchiveProgressSave drone = Assert.Single(saved.enemyArchive);
         Assert.Equal(("drone", 2, 2), (drone.enemyId, drone.encounterCount, drone.killCount));
 
+        // A run that ends on its completed sector records it, and the achievement follows.
+        Run("call GameFlowManager.OnSectorCompleted 0");
+        Assert.Equal(1, SavedMeta().globalStats.bestCompletedSection);
+        Assert.True(MetaProgressionManager.Instance.GetAchievementProgress("best_completed_section_1").completed);
+
         Restart();
         Assert.Equal(2, MetaStats.totalEnemiesKilled);
         Assert.Equal(2, MetaProgressionManager.Instance.Stats.GetEnemyKillCount("drone"));

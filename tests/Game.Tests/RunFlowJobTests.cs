@@ -154,6 +154,17 @@ public class RunFlowJobTests : FlowSceneTest
         Run("wait 0.5");
         Assert.Equal(1f, Time.timeScale);
         Assert.Null(Shown("PauseTitle"));
+
+        // An exit that finds no gameplay left only unpauses; the same menu pauses the next time.
+        Run("key Escape");
+        Run("wait 0.5");
+        GameFlowManager.Instance.CurrentPlayer.SetActive(false);
+        Run("click ExitToMenuButton");
+        GameFlowManager.Instance.CurrentPlayer.SetActive(true);
+        Run("key Escape");
+        Run("wait 0.5");
+        Assert.Equal(0f, Time.timeScale);
+        Assert.Equal("PAUSE", Shown("PauseTitle"));
     }
 
     // Job 4
