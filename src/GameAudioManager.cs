@@ -207,8 +207,7 @@ public sealed class GameAudioManager : MonoBehaviour
         int count = Mathf.Max(4, sfxPoolSize);
         for (int i = 0; i < count; i++)
         {
-            var source = CreateChildSource($"SfxSource_{i:00}", loop: false);
-            sfxPool.Add(source);
+            sfxPool.Add(CreateChildSource($"SfxSource_{i:00}", loop: false));
         }
     }
 
