@@ -314,9 +314,7 @@ public class LocalizationManager : MonoBehaviour
         if (defaultLanguage != "auto")
             return NormalizeLanguage(defaultLanguage);
 
-        SystemLanguage lang = Application.systemLanguage;
-
-        if (lang != SystemLanguage.Russian)
+        if (Application.systemLanguage != SystemLanguage.Russian)
             return "en";
 
         return "ru";
