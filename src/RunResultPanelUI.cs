@@ -194,12 +194,12 @@ public class RunResultPanelUI : MonoBehaviour
     // field can reflect it in the same frame.
     private int RefreshContractResult()
     {
-        RunContractResult r = (RunContractManager.Instance != null)
+        RunContractResult result = (RunContractManager.Instance != null)
             ? RunContractManager.Instance.LastRunResult
             : null;
 
         // A missing manager or result hides the contract row and adds no bonus.
-        bool hasContract = r != null && r.hasContract;
+        bool hasContract = result != null && result.hasContract;
 
         if (contractResultRoot != null)
             contractResultRoot.SetActive(hasContract);
@@ -209,11 +209,11 @@ public class RunResultPanelUI : MonoBehaviour
 
         if (contractResultText != null)
         {
-            if (r.completed)
+            if (result.completed)
             {
                 string tpl = RunContractLocalization.Resolve(
                     "run_result.contract_completed", "КОНТРАКТ: +{0} SCRAP", "CONTRACT: +{0} SCRAP");
-                contractResultText.text = string.Format(tpl, r.rewardAmount);
+                contractResultText.text = string.Format(tpl, result.rewardAmount);
             }
             else
             {
@@ -224,7 +224,7 @@ public class RunResultPanelUI : MonoBehaviour
 
         // A failed contract contributes zero, and a negative reward is shown as given but added as
         // zero.
-        return r.completed ? Mathf.Max(0, r.rewardAmount) : 0;
+        return result.completed ? Mathf.Max(0, result.rewardAmount) : 0;
     }
 
     private void OpenPanel()
