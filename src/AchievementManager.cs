@@ -116,7 +116,7 @@ public sealed class AchievementManager : MonoBehaviour
                 // A completed level counts as at least section 3. For example,
                 // bestCompletedSection 1 with levelCompleted reports 3.
                 if (stats.levelCompleted)
-                    section = Mathf.Max(section, 3);
+                    section = Mathf.Max(section, VerticalSliceBalance.VirtualCompletedSectionCount);
                 return section;
             case AchievementConditionType.LevelCompleted:
                 return stats.levelCompleted ? 1 : 0;
