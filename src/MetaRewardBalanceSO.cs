@@ -46,7 +46,7 @@ public class MetaRewardBalanceSO : ScriptableObject
     /// </summary>
     public int GetSpecialAchievementReward()
     {
-        return 50;
+        return VerticalSliceBalance.SpecialAchievementReward;
     }
 
     /// <summary>
@@ -62,7 +62,7 @@ public class MetaRewardBalanceSO : ScriptableObject
     /// </summary>
     public int GetScrapContractTarget(int sectionIndex)
     {
-        return 40;
+        return VerticalSliceBalance.ScrapContractTarget;
     }
 
     /// <summary>
@@ -70,7 +70,7 @@ public class MetaRewardBalanceSO : ScriptableObject
     /// </summary>
     public int GetRepairContractTarget(int sectionIndex)
     {
-        return 1;
+        return VerticalSliceBalance.RepairContractTarget;
     }
 
 
