@@ -15,21 +15,21 @@ public class ShipBaseStatsSO : ScriptableObject
     // Compatibility fields for scene/prefab assets that may reference ShipBaseStatsSO,
     // but are not the active combat runtime. The active PlayerHealth/PlayerEnergy/PlayerGun
     // scripts use their own configured values.
-    public int RuntimeMaxHp => 6;
-    public float RuntimeShotsPerSecond => 2f;
-    public int RuntimeDamagePerShot => 1;
-    public float RuntimeForwardSpeed => 5f;
-    public float RuntimeVerticalSpeed => 3f;
-    public float RuntimeVerticalAccel => 25f;
-    public float RuntimeUltCooldownSeconds => 11f;
-    public float RuntimeUltDurationSeconds => 1f;
-    public float RuntimeRepairSecondsPerHp => 6f;
-    public int RuntimeRepairHpPerWindow => 0;
-    public float RuntimeDamageVsTurretsMultiplier => 1f;
-    public float RuntimeDamageVsArmoredMultiplier => 1f;
-    public int RuntimePierceWeakEnemies => 0;
-    public float RuntimeTurretHeavyHpReduction => 0f;
-    public float RuntimeBossDamageMultiplier => 1f;
+    public int RuntimeMaxHp => VerticalSliceBalance.BaseMaxHp;
+    public float RuntimeShotsPerSecond => VerticalSliceBalance.BaseShotsPerSecond;
+    public int RuntimeDamagePerShot => VerticalSliceBalance.BaseDamagePerShot;
+    public float RuntimeForwardSpeed => VerticalSliceBalance.BaseForwardSpeed;
+    public float RuntimeVerticalSpeed => VerticalSliceBalance.BaseVerticalSpeed;
+    public float RuntimeVerticalAccel => VerticalSliceBalance.BaseVerticalAccel;
+    public float RuntimeUltCooldownSeconds => VerticalSliceBalance.BaseUltCooldownSeconds;
+    public float RuntimeUltDurationSeconds => VerticalSliceBalance.BaseUltDurationSeconds;
+    public float RuntimeRepairSecondsPerHp => VerticalSliceBalance.BaseRepairSecondsPerHp;
+    public int RuntimeRepairHpPerWindow => VerticalSliceBalance.BaseRepairHpPerWindow;
+    public float RuntimeDamageVsTurretsMultiplier => VerticalSliceBalance.BaseDamageVsTurretsMultiplier;
+    public float RuntimeDamageVsArmoredMultiplier => VerticalSliceBalance.BaseDamageVsArmoredMultiplier;
+    public int RuntimePierceWeakEnemies => VerticalSliceBalance.BasePierceWeakEnemies;
+    public float RuntimeTurretHeavyHpReduction => VerticalSliceBalance.BaseTurretHeavyHpReduction;
+    public float RuntimeBossDamageMultiplier => VerticalSliceBalance.BaseBossDamageMultiplier;
 
     [Header("Hull — release fallback")]
     [Min(1)] public int baseMaxHp = 5;
