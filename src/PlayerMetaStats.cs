@@ -136,7 +136,7 @@ public sealed class PlayerMetaStats
     {
         Global.levelCompleted = true;
         // Completing the level records at least section 3 as completed.
-        Global.bestCompletedSection = Math.Max(Global.bestCompletedSection, 3);
+        Global.bestCompletedSection = Math.Max(Global.bestCompletedSection, VerticalSliceBalance.VirtualCompletedSectionCount);
     }
 
     // ------------------------------------------------------------
