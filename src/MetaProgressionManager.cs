@@ -6,7 +6,7 @@ using UnityEngine;
 ///
 /// Responsibilities:
 /// - load and save progress;
-/// - subscribe to Slice 1 gameplay events;
+/// - subscribe to gameplay events;
 /// - update stats, archive, and achievements;
 /// - expose save JSON for developer tools.
 /// </summary>
