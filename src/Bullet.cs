@@ -171,9 +171,9 @@ public class Bullet : MonoBehaviour
         // Damage is rounded and floored at 1; for example 10 damage with a 0.04 multiplier rounds
         // to 0 and becomes 1.
         int finalDamage = Mathf.Max(1, Mathf.RoundToInt(damage * mul));
-        DamageInfo info2 = new DamageInfo(finalDamage, KillSource.MainGun, damageInstigator);
+        DamageInfo info = new DamageInfo(finalDamage, KillSource.MainGun, damageInstigator);
         if (dmg is IDamageableWithInfo infoDamage)
-            infoDamage.TakeDamage(info2);
+            infoDamage.TakeDamage(info);
         else
             dmg.TakeDamage(finalDamage);
 
