@@ -274,7 +274,7 @@ public class ShipVisualUpgrades : MonoBehaviour
 
         // Cast to float so the ratio is not integer division, e.g. 7/10 gives 0.7 which is stage 1
         // at the default 0.70.
-        float hp = (float)health.CurrentHP / (float)health.MaxHP;
+        float hp = (float)health.CurrentHP / health.MaxHP;
 
         // Checked from the lowest threshold up so the most severe matching stage wins; thresholds
         // are expected in descending order.
