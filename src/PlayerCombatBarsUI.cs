@@ -190,12 +190,12 @@ public sealed class PlayerCombatBarsUI : MonoBehaviour
     public void RefreshImmediate()
     {
         _targetHp01 = GetHealth01();
-        bool ultimateReady = HasUltimateInstalled();
-        _targetUltimate01 = ultimateReady ? GetUltimate01() : 0f;
+        bool ultimateInstalled = HasUltimateInstalled();
+        _targetUltimate01 = ultimateInstalled ? GetUltimate01() : 0f;
 
         ApplyFill(hpFill, _targetHp01);
         ApplyFill(ultimateFill, _targetUltimate01);
-        SetUltimateVisible(ultimateReady);
+        SetUltimateVisible(ultimateInstalled);
     }
 
     public void ClearBars()
