@@ -268,8 +268,8 @@ public class LevelDirector : MonoBehaviour
 
         // Manual mines and turrets are paid at the cave per-kill rate, which treats them as cave
         // enemies.
-        int mineCount = GetManualEnemyCountInSection(sectionIndex, "mine") + GetManualEnemyCountInSection(sectionIndex, "turret");
-        total += mineCount * Mathf.Max(0, caveScrapPerKilledEnemy);
+        int mineAndTurretCount = GetManualEnemyCountInSection(sectionIndex, "mine") + GetManualEnemyCountInSection(sectionIndex, "turret");
+        total += mineAndTurretCount * Mathf.Max(0, caveScrapPerKilledEnemy);
         return Mathf.Max(0, total);
     }
 
