@@ -2573,9 +2573,9 @@ public class LevelDirector : MonoBehaviour
         repairDurationMultiplier = 2.0f;
         minRepairWindowSeconds = 2.4f;
         caveRepairSeconds = 1.6f;
-        sectorClearScrapBase = 30;
+        sectorClearScrapBase = VerticalSliceBalance.SectorClearScrapReward;
         sectorClearScrapStep = 0;
-        caveScrapPerKilledEnemy = 4;
+        caveScrapPerKilledEnemy = VerticalSliceBalance.CaveScrapPerKill;
         // Replaces the serialized list outright; section 0 then reports 3 mines and 2 turrets to
         // the contract filters and to the scrap maximum.
         manualSectionEnemyCounts = new List<ManualSectionEnemyCount>
