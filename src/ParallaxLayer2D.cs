@@ -415,14 +415,14 @@ public class ParallaxLayer2D : MonoBehaviour
             return;
 
         float overlap = GetSeamOverlapWorld();
-        float smallestNewSegmentWidth = float.MaxValue;
+        float narrowestTileWidth = float.MaxValue;
 
         for (int i = 0; i < runtimeTiles.Count; i++)
-            smallestNewSegmentWidth = Mathf.Min(smallestNewSegmentWidth, GetBounds(runtimeTiles[i]).size.x);
+            narrowestTileWidth = Mathf.Min(narrowestTileWidth, GetBounds(runtimeTiles[i]).size.x);
 
         // Stride is the narrowest tile minus the overlap, floored at 0.01 so a zero or negative
         // stride cannot divide to infinity.
-        float stride = Mathf.Max(0.01f, smallestNewSegmentWidth - overlap);
+        float stride = Mathf.Max(0.01f, narrowestTileWidth - overlap);
         // View plus prewarm on both sides, plus one spare for recycling. Example: width 17.8,
         // prewarm 1, stride 9.9 gives ceil(19.8/9.9)+1 = 3.
         int requiredTileCount = Mathf.CeilToInt((GetCameraWidth(targetCamera) + prewarm * 2f) / stride) + 1;
