@@ -154,7 +154,7 @@ public class EliteHealth : MonoBehaviour, IDamageableWithInfo, IEnemyHealthInfo
         // Zero or negative damage neither flashes nor feeds the accumulator.
         if (damageInfo.amount <= 0) return;
 
-        float reducedDamage = weakspotVulnerable
+        float damageMultiplier = weakspotVulnerable
             ? openBodyDamageMultiplier
             : bodyDamageMultiplier;
 
@@ -171,14 +171,14 @@ public class EliteHealth : MonoBehaviour, IDamageableWithInfo, IEnemyHealthInfo
             // 1.
             finalDamage = Mathf.Max(
                 1,
-                Mathf.RoundToInt(damageInfo.amount * reducedDamage)
+                Mathf.RoundToInt(damageInfo.amount * damageMultiplier)
             );
         }
         else
         {
             // Накапливаем дробный урон, чтобы много выстрелов не умирали на округлении.
             // Например: 10 * 0.2 = 2 накопленных, 20 * 0.2 = 4, итого 6 урона.
-            bodyDamageAccumulator += damageInfo.amount * reducedDamage;
+            bodyDamageAccumulator += damageInfo.amount * damageMultiplier;
 
             // Only whole points leave the accumulator; e.g. 0.6 + 0.6 = 1.2 deals 1 and keeps 0.2.
             finalDamage = Mathf.FloorToInt(bodyDamageAccumulator);
