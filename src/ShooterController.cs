@@ -217,9 +217,9 @@ private void ApproachToSlot()
         -approachSpeed,
         approachSpeed);
 
-    float desiredY = ResolveVerticalVelocity();
+    float velocityY = ResolveVerticalVelocity();
 
-    rb.velocity = new Vector2(velocityX, desiredY);
+    rb.velocity = new Vector2(velocityX, velocityY);
 
     // Locking is one-way; once locked, EscortInSlot keeps position but never returns to
     // Approaching.
@@ -242,9 +242,9 @@ private void EscortInSlot()
         -approachSpeed,
         approachSpeed);
 
-    float desiredY = ResolveVerticalVelocity();
+    float velocityY = ResolveVerticalVelocity();
 
-    rb.velocity = new Vector2(velocityX, desiredY);
+    rb.velocity = new Vector2(velocityX, velocityY);
 }
 
     private float ResolveTargetX()
