@@ -551,16 +551,16 @@ public class Mine : MonoBehaviour, IDamageableWithInfo, IEnemyHealthInfo
             if (root == null) continue;
             if (!root.CompareTag("Player")) continue;
 
-            PlayerHealth player = root.GetComponent<PlayerHealth>();
+            PlayerHealth playerHealth = root.GetComponent<PlayerHealth>();
 
-            if (player == null)
+            if (playerHealth == null)
             {
-                player = root.GetComponentInChildren<PlayerHealth>();
+                playerHealth = root.GetComponentInChildren<PlayerHealth>();
             }
 
-            if (player != null)
+            if (playerHealth != null)
             {
-                player.TakeDamage(damage);
+                playerHealth.TakeDamage(damage);
                 // Returns after the first PlayerHealth it finds, so the player takes damage only
                 // once even if several of its colliders overlap.
                 return;
