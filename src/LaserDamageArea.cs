@@ -47,11 +47,11 @@ public class LaserDamageArea : MonoBehaviour
     {
         if (!other.CompareTag("Enemy")) return;
         // The damage receiver may be on the hit collider itself or on a parent of it.
-        IDamageable dmg = other.GetComponent<IDamageable>() ?? other.GetComponentInParent<IDamageable>();
-        if (dmg == null) return;
+        IDamageable damageable = other.GetComponent<IDamageable>() ?? other.GetComponentInParent<IDamageable>();
+        if (damageable == null) return;
 
         float add = damagePerSecond * Time.deltaTime;
-        float acc = accumulators.TryGetValue(dmg, out float a) ? a : 0f;
+        float acc = accumulators.TryGetValue(damageable, out float a) ? a : 0f;
 
         acc += add;
         int dealt = Mathf.FloorToInt(acc);
@@ -60,14 +60,14 @@ public class LaserDamageArea : MonoBehaviour
             DamageInfo info = new DamageInfo(dealt, KillSource.Ultimate, damageInstigator);
             // Targets that accept DamageInfo get the Ultimate source and instigator; others get
             // only the integer amount.
-            if (dmg is IDamageableWithInfo infoTarget) infoTarget.TakeDamage(info);
-            else dmg.TakeDamage(dealt);
+            if (damageable is IDamageableWithInfo infoTarget) infoTarget.TakeDamage(info);
+            else damageable.TakeDamage(dealt);
             // Only the whole part is subtracted, keeping the fractional remainder for the next
             // frame.
             acc -= dealt;
         }
 
-        accumulators[dmg] = acc;
+        accumulators[damageable] = acc;
     }
 
     private void ResolveInstigator()
