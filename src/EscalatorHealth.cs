@@ -133,9 +133,7 @@ public class EscalatorHealth : MonoBehaviour, IDamageableWithInfo, IDamageable, 
         appliedReduction01 = Mathf.Clamp01(reduction01);
 
         float newMaxHpf = currentMaxHp * Mathf.Clamp01(1f - appliedReduction01);
-        int newMaxHp = Mathf.Max(1, Mathf.CeilToInt(newMaxHpf));
-
-        currentMaxHp = newMaxHp;
+        currentMaxHp = Mathf.Max(1, Mathf.CeilToInt(newMaxHpf));
         // Current health is kept to at least 1 and no more than the new maximum.
         hp = Mathf.Clamp(hp, 1, currentMaxHp);
     }

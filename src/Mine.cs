@@ -262,9 +262,7 @@ public class Mine : MonoBehaviour, IDamageableWithInfo, IEnemyHealthInfo
         float hpMul = Mathf.Clamp01(1f - reduction01);
         // Rounds up and keeps at least 1. Example: maxHp 3 with a 0.5 reduction gives ceil(1.5),
         // which is 2.
-        int newMax = Mathf.Max(1, Mathf.CeilToInt(maxHp * hpMul));
-
-        maxHp = newMax;
+        maxHp = Mathf.Max(1, Mathf.CeilToInt(maxHp * hpMul));
         // Current HP is clamped into the new range, so this call never kills the mine.
         hp = Mathf.Clamp(hp, 1, maxHp);
     }

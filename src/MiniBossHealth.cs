@@ -155,9 +155,7 @@ public class MiniBossHealth : MonoBehaviour, IDamageableWithInfo, IEnemyHealthIn
 
         // Ceil keeps the boss from losing more than asked: 32 HP with reduction 0.25 gives 24, 33
         // gives 25 (24.75 rounded up).
-        int next = Mathf.Max(1, Mathf.CeilToInt(maxHp * multiplier));
-
-        maxHp = next;
+        maxHp = Mathf.Max(1, Mathf.CeilToInt(maxHp * multiplier));
         // Current HP is capped to the new maximum but never lowered to zero, so this cannot kill
         // the boss.
         currentHp = Mathf.Clamp(currentHp, 1, maxHp);
