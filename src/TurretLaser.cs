@@ -31,7 +31,7 @@ public class TurretLaser : MonoBehaviour
     [Header("Hit logic")]
     [SerializeField] private int damagePerHit = 1;
 
-    [Tooltip("Сколько раз максимум может попасть по игроку за один 'проход' через триггер-зону. Для твоего ТЗ = 1")]
+    [Tooltip("Сколько раз максимум может попасть по игроку за один 'проход' через триггер-зону.")]
     [SerializeField] private int maxHitsPerPass = 1;
 
     [SerializeField] private float hitCooldown = 2f;
