@@ -79,7 +79,7 @@ public class GameFlowManager : MonoBehaviour
     /// The death reward comes from this constant, so the serialized deathScrapReward field does not
     /// affect payouts.
     /// </summary>
-    private int EffectiveDeathScrapReward => 12;
+    private int EffectiveDeathScrapReward => VerticalSliceBalance.DeathScrapReward;
 
     public bool WaitingForSectorContinue => waitingForSectorContinue;
 
