@@ -644,7 +644,7 @@ public class EncounterDirector : MonoBehaviour
         }
 
         // Deterministic per enemy, so the same plan picks the same spawn points. Example: sector
-        // 2, chunk 3, wave 1, spawn 4, enemy 5 gives 230405. Fields overlap once an index reaches
+        // 2, chunk 3, wave 1, spawn 4, enemy 5 gives 231405. Fields overlap once an index reaches
         // its slot width, such as 100 enemies in one entry.
         int seed =
             sectorIndex * 100000 +
